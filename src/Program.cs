@@ -31,6 +31,7 @@ namespace PelteVio
 
             // Input files and .zrx output are read and written as Windows-1255, so this must be
             // set before any file is parsed or written.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             hebrewEncoding = Encoding.GetEncoding("Windows-1255");
 
             try
