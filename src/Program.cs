@@ -51,6 +51,11 @@ namespace PelteVio
                     // setting points to the same place.
                     foreach (var file in files)
                     {
+                        // The listing holds "." and ".." and any sub-folders beside the files.
+                        if (file.IsDirectory)
+                        {
+                            continue;
+                        }
                         string remoteFileName = file.Name;
 
                         // Paths are joined by plain concatenation, so the local and remote folder
@@ -755,6 +760,10 @@ namespace PelteVio
 
                     foreach (var file in files)
                     {
+                        if (file.IsDirectory)
+                        {
+                            continue;
+                        }
                         string remoteFileName = file.Name;
                         SftpFile sftpIN = sftp.Get(remoteDirectory + remoteFileName);
                         try

@@ -136,6 +136,42 @@ namespace PelteVio.Tests
             Assert.StartsWith("***********************************PelteVio End", lines.Last());
         }
 
+        [Fact]
+        public void RemoteFilesAreDownloadedConvertedAndArchived()
+        {
+            string remote = Setting("remoteFilePathFtp");
+            Directory.CreateDirectory(remote + "sub");
+            File.WriteAllText(remote + "client_env_1.txt", EnvHeader + "\r\n" + EnvRow("1010", "E-1", "200", "א") + "\r\n", Hebrew);
+            File.WriteAllText(remote + "client_sample_1.txt", SampleHeader + "\r\n" + SampleRow("5001", "03/14/24", "0930") + "\r\n", Hebrew);
+
+            Run();
+
+            Assert.Equal("\"E-1\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")), ReadZrx("OutputFolderEnvironment", "client_env_1.zrx")[2]);
+            Assert.Equal("\"5001\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")), ReadZrx("OutputFolderMaterial", "client_sample_1.zrx")[2]);
+            Assert.Empty(Directory.GetFiles(remote));
+            Assert.Equal(new[] { "client_env_1.txt", "client_sample_1.txt" }, Directory.GetFiles(Setting("AlreadyInNautilusFilePathFtp")).Select(Path.GetFileName).OrderBy(name => name));
+        }
+
+        [Fact]
+        public void WrongSftpPasswordOnlyLogsAndStillConvertsLocalFiles()
+        {
+            WriteInput("InputFolderEnvironment", "client_env_1.txt", EnvHeader, EnvRow("1010", "E-1", "200", "א"));
+            string configPath = ProgramPath + ".config";
+            string original = File.ReadAllText(configPath);
+            File.WriteAllText(configPath, original.Replace("\"" + Setting("passwordFtp") + "\"", "\"wrong password\""));
+            try
+            {
+                Run();
+            }
+            finally
+            {
+                File.WriteAllText(configPath, original);
+            }
+
+            Assert.Contains("FTP Error : ", ReadLog());
+            Assert.True(File.Exists(Setting("OutputFolderEnvironment") + "client_env_1.zrx"));
+        }
+
         static string Setting(string key)
         {
             return Config.AppSettings.Settings[key].Value;
