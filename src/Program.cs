@@ -116,6 +116,7 @@ namespace PelteVio
             Console.WriteLine("Start EnvFileRead");
             try
             {
+                sdg_External_reference.Clear();
                 var Environment = new List<EnvironmentCls>();
                 using (StreamReader sr = new StreamReader(FileName, hebrewEncoding))
                 {
@@ -168,14 +169,14 @@ namespace PelteVio
                 }
 
                 //email Body
-                email_Body += email_body_header;
-                // sdg_External_reference and email_Body are static and never cleared, so each
-                // file's mail covers references from all earlier files in the run.
+                // Each file's mail lists only the request numbers of its own SDG lines, as the
+                // list is cleared when the file is read.
+                email_Body = email_body_header;
                 foreach (var item in sdg_External_reference)
                 {
                     email_Body += "\n" + item;
                 }
-                NesherGmailCls.Send(laboratory_manager_mail, "הזמנות מממשק לקוח", email_body_header, null);
+                NesherGmailCls.Send(laboratory_manager_mail, "הזמנות מממשק לקוח", email_Body, null);
             }
             catch (Exception er)
             {
@@ -188,6 +189,7 @@ namespace PelteVio
             Console.WriteLine("Start Material FileRead");
             try
             {
+                sdg_External_reference.Clear();
                 var Material = new List<MaterialCls>();
                 using (StreamReader sr = new StreamReader(FileName, hebrewEncoding))
                 {
@@ -254,12 +256,12 @@ namespace PelteVio
                 }
 
                 //email Body
-                email_Body += email_body_header;
+                email_Body = email_body_header;
                 foreach (var item in sdg_External_reference)
                 {
                     email_Body += "\n" + item;
                 }
-                NesherGmailCls.Send(laboratory_manager_mail, "הזמנות מממשק לקוח", email_body_header, null);
+                NesherGmailCls.Send(laboratory_manager_mail, "הזמנות מממשק לקוח", email_Body, null);
             }
             catch (Exception er)
             {

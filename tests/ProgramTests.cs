@@ -172,6 +172,26 @@ namespace PelteVio.Tests
             Assert.True(File.Exists(Setting("OutputFolderEnvironment") + "client_env_1.zrx"));
         }
 
+        [Fact]
+        public void LabManagerGetsOneMailPerFileWithItsNumbers()
+        {
+            WriteInput("InputFolderEnvironment", "client_env_1.txt", EnvHeader,
+                EnvRow("1010", "E-1", "200", "א"), EnvRow("1010", "E-1", "200", "א"), EnvRow("1010", "E-2", "200", "ב"));
+            WriteInput("InputFolderMaterial", "client_sample_1.txt", SampleHeader, SampleRow("5001", "03/14/24", "0930"));
+
+            Run();
+
+            string[][] mails = Directory.GetFiles(Setting("MailPickupFolder")).Select(path => File.ReadAllText(path).Split("\r\n\r\n", 2)).ToArray();
+            Assert.Equal(2, mails.Length);
+            foreach (var mail in mails)
+            {
+                Assert.Contains("\r\nTo: " + Setting("Laborator_manager_mail") + "\r\n", mail[0]);
+                Assert.Contains("\r\nSubject: =?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes("הזמנות מממשק לקוח")) + "?=\r\n", mail[0]);
+            }
+            string header = "מצ\"ב מספרי דרישות שנשלחו למערכת:";
+            Assert.Equal(new[] { header + "\n5001", header + "\nE-1\nE-2" }, mails.Select(mail => Encoding.UTF8.GetString(Convert.FromBase64String(mail[1]))).OrderBy(body => body, StringComparer.Ordinal));
+        }
+
         static string Setting(string key)
         {
             return Config.AppSettings.Settings[key].Value;
