@@ -141,8 +141,8 @@ namespace PelteVio.Tests
         {
             string remote = Setting("remoteFilePathFtp");
             Directory.CreateDirectory(remote + "sub");
-            File.WriteAllText(remote + "client_env_1.txt", EnvHeader + "\r\n" + EnvRow("1010", "E-1", "200", "א") + "\r\n", Hebrew);
-            File.WriteAllText(remote + "client_sample_1.txt", SampleHeader + "\r\n" + SampleRow("5001", "03/14/24", "0930") + "\r\n", Hebrew);
+            WriteInput("remoteFilePathFtp", "client_env_1.txt", EnvHeader, EnvRow("1010", "E-1", "200", "א"));
+            WriteInput("remoteFilePathFtp", "client_sample_1.txt", SampleHeader, SampleRow("5001", "03/14/24", "0930"));
 
             Run();
 
