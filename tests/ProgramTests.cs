@@ -21,7 +21,6 @@ namespace PelteVio.Tests
 
         const string EnvHeader = "Mifal\tSampleNo\tChar\tCharDesc\ts1\ts2\ts3\tPlant\tEnvDesc\tQR\ts4\tKav\tSug\tTeur\tTeurNosaf\tDate";
         const string SampleHeader = "Mifal\tSampleNo\tChar\tCharDesc\tPag\tDate\tTime\tPlant\tMatDesc\tQR\tCat\ts1\ts2\ts3\ts4\ts5\tSibat\tKod\tMispar";
-        const string ClientSdgTail = "\"Food SDG\",\"Client interface\",\"CL7\",\"Client\",\"" + "{0}" + "\",\"Dana Levi\",\"1 Main St, Haifa\",\"client@example.com\",\"050-5550000\",\"03-5550000\"";
 
         static ProgramTests()
         {
@@ -57,7 +56,7 @@ namespace PelteVio.Tests
             {
                 "Begin SDG",
                 "\"external_ref\",\"Workflow_Name\",\"DESCRIPTION\",\"U_SDG_CLIENT\",\"U_SAMPLED_BY\",\"DELIVERY_DATE\",\"U_CONTECT_NAME\",\"U_ADDRESS\",\"U_EMAIL\",\"U_CONTACT_PHONE\",\"U_PHONE\"",
-                "\"E-1\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")),
+                ClientSdgLine("E-1"),
                 "End SDG",
                 "Begin Sample",
                 "\"external_ref\",\"Workflow_Name\",\"Study_ref\",\"sdg_ref\",\"PRODUCT_ID\",\"DESCRIPTION\",\"SAMPLE_TYPE\"",
@@ -79,7 +78,7 @@ namespace PelteVio.Tests
             Run();
 
             string[] zrx = ReadZrx("OutputFolderMaterial", "client_sample_1.zrx");
-            Assert.Equal("\"5001\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")), zrx[2]);
+            Assert.Equal(ClientSdgLine("5001"), zrx[2]);
             Assert.Equal("\"5001\",\"Food Sample\",,\"5001\",\"Food\",\"חלב\",\"" + Convert.ToString(new DateTime(2024, 3, 14, 9, 30, 0)) + "\",\"MICR_SMPL\"", zrx[6]);
             Assert.Equal("\"200\",\"Micro Aliquot\",\"5001\",5001,\"55\"", zrx[10]);
             Assert.False(File.Exists(input));
@@ -123,7 +122,7 @@ namespace PelteVio.Tests
         [Fact]
         public void EachStepIsAppendedToTheDaysLog()
         {
-            string log = Setting("LogPath") + DateTime.Now.ToString("dd-MM-yyyy") + ".log";
+            string log = TodaysLog();
             File.WriteAllText(log, "earlier run\n");
             WriteInput("InputFolderEnvironment", "client_env_1.txt", EnvHeader, EnvRow("1010", "E-1", "200", "א"));
 
@@ -146,8 +145,8 @@ namespace PelteVio.Tests
 
             Run();
 
-            Assert.Equal("\"E-1\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")), ReadZrx("OutputFolderEnvironment", "client_env_1.zrx")[2]);
-            Assert.Equal("\"5001\"," + string.Format(ClientSdgTail, DateTime.Now.ToString("dd/MM/yyyy")), ReadZrx("OutputFolderMaterial", "client_sample_1.zrx")[2]);
+            Assert.Equal(ClientSdgLine("E-1"), ReadZrx("OutputFolderEnvironment", "client_env_1.zrx")[2]);
+            Assert.Equal(ClientSdgLine("5001"), ReadZrx("OutputFolderMaterial", "client_sample_1.zrx")[2]);
             Assert.Empty(Directory.GetFiles(remote));
             Assert.Equal(new[] { "client_env_1.txt", "client_sample_1.txt" }, Directory.GetFiles(Setting("AlreadyInNautilusFilePathFtp")).Select(Path.GetFileName).OrderBy(name => name));
         }
@@ -234,9 +233,19 @@ namespace PelteVio.Tests
             return zrx.Where(line => line.StartsWith("\"") && !line.StartsWith("\"external_ref\"")).Select(line => line.Split(',')[0]).ToArray();
         }
 
+        static string ClientSdgLine(string sampleNo)
+        {
+            return "\"" + sampleNo + "\",\"Food SDG\",\"Client interface\",\"CL7\",\"Client\",\"" + DateTime.Now.ToString("dd/MM/yyyy") + "\",\"Dana Levi\",\"1 Main St, Haifa\",\"client@example.com\",\"050-5550000\",\"03-5550000\"";
+        }
+
+        static string TodaysLog()
+        {
+            return Setting("LogPath") + DateTime.Now.ToString("dd-MM-yyyy") + ".log";
+        }
+
         static string ReadLog()
         {
-            return File.ReadAllText(Setting("LogPath") + DateTime.Now.ToString("dd-MM-yyyy") + ".log");
+            return File.ReadAllText(TodaysLog());
         }
 
         static void Run()
