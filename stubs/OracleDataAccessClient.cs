@@ -39,8 +39,8 @@ namespace Oracle.DataAccess.Client
             Value = value;
         }
 
-        public string ParameterName { get; set; }
-        public object Value { get; set; }
+        public string ParameterName { get; }
+        public object Value { get; }
     }
 
     public class OracleCommand
