@@ -235,7 +235,7 @@ namespace PelteVio
                         materialCls.stam2 = values[12];
                         materialCls.stam3 = values[13];
                         materialCls.stam4 = values[14];
-                        materialCls.stam4 = values[15];
+                        materialCls.stam5 = values[15];
                         materialCls.SibatDigum = values[16];
                         materialCls.KodEzur = values[17];
                         materialCls.MisparMshtach = values[18];
@@ -302,7 +302,7 @@ namespace PelteVio
             // level 1 Sample, level 2 Aliquot. Each pass validates and queries the database again.
             for (int level = 0; level < 3; level++)
             {
-                OracleConnection oraCon = new OracleConnection(conStr);
+                using OracleConnection oraCon = new OracleConnection(conStr);
                 if (oraCon.State != ConnectionState.Open)
                     oraCon.Open();
                 countRow = 0;
@@ -341,9 +341,8 @@ namespace PelteVio
                         {
                             isLineToErr = true;
                             Log("Env File Error SampleNo: " + line.SampleNo + ". No U_SDG_CLIENT to Mifal : " + line.Mifal + " line: " + countRow);
-                            // One unmapped Mifal stops the whole file. Nothing is written, so the
-                            // caller still moves the remote files and sends the mail.
-                            return;
+                            // Only this row is left out; the file's other rows are still written.
+                            continue;
                         }
                         clientDetails = GetClientsDteails(Name, oraCon);
                     }
@@ -479,7 +478,7 @@ namespace PelteVio
 
             for (int level = 0; level < 3; level++)
             {
-                OracleConnection oraCon = new OracleConnection(conStr);
+                using OracleConnection oraCon = new OracleConnection(conStr);
                 if (oraCon.State != ConnectionState.Open)
                     oraCon.Open();
                 countRow = 0;
@@ -514,7 +513,7 @@ namespace PelteVio
                         {
                             isLineToErr = true;
                             Log("Env File Error SampleNo: " + line.SampleNo + ". No U_SDG_CLIENT to Mifal : " + line.Mifal + " line: " + countRow);
-                            return;
+                            continue;
                         }
                         clientDetails = GetClientsDteails(Name, oraCon);
                     }
@@ -548,7 +547,8 @@ namespace PelteVio
                                     sb.AppendLine("Begin Sample");
                                     sb.AppendLine("\"external_ref\",\"Workflow_Name\",\"Study_ref\",\"sdg_ref\",\"PRODUCT_ID\",\"DESCRIPTION\",\"U_DATE_PRODUCTION\",\"SAMPLE_TYPE\"");
                                 }
-                                string line_1 = string.Format("\"" + line.SampleNo + "\",\"" + Workflow_NameSample + "\",,\"" + line.SampleNo + "\",\"" + PRODUCT_IDSample + "\",\"" + line.CharecteristicDesc + "\",\"" + line.Production_date + "\",\"" + line.Sample_type + "\"");
+                                string line_1 = string.Format("\"{0}\",\"{1}\",,\"{2}\",\"{3}\",\"{4}\",\"{5}\",\"{6}\""
+                                                             , line.SampleNo, Workflow_NameSample, line.SampleNo, PRODUCT_IDSample, line.CharecteristicDesc, line.Production_date, line.Sample_type);
                                 sb.AppendLine(line_1);
 
                             }
@@ -644,12 +644,10 @@ namespace PelteVio
             var clientDetails = new ClientDetails();
 
             string sql = "SELECT PHONE, EMAIL,ADDRESS_LINE_2 as FULL_ADDRESS ,ADDRESS_LINE_1 as CONTACT_NAME, ADDRESS_LINE_4 as MOBILE_PHONE FROM  address where ADDRESS_TABLE_NAME='CLIENT' and ADDRESS_TYPE = 'Food' and ADDRESS_ITEM_ID = :client_id";
-            OracleCommand dbCommand = new OracleCommand(sql, oraCon);
+            using OracleCommand dbCommand = new OracleCommand(sql, oraCon);
             dbCommand.Parameters.Add(new OracleParameter("client_id", client_id));
 
-            // Readers and commands are not disposed, so they stay open until the connection is
-            // closed at the end of each pass.
-            OracleDataReader reader = dbCommand.ExecuteReader();
+            using OracleDataReader reader = dbCommand.ExecuteReader();
             string CLIENTS_CODE = "";
 
             if (reader.HasRows)
@@ -670,10 +668,10 @@ namespace PelteVio
         private static string GetDB_phrase_description(string Phrase_Name, OracleConnection oraCon)
         {
             string sql = "SELECT phrase_description FROM Phrase_Entry WHERE Phrase_Name = :Phrase_Name";
-            OracleCommand dbCommand = new OracleCommand(sql, oraCon);
+            using OracleCommand dbCommand = new OracleCommand(sql, oraCon);
             dbCommand.Parameters.Add(new OracleParameter("Phrase_Name", Phrase_Name));
 
-            OracleDataReader reader = dbCommand.ExecuteReader();
+            using OracleDataReader reader = dbCommand.ExecuteReader();
             string phrase_description = "";
 
             if (reader.HasRows)
@@ -695,7 +693,7 @@ namespace PelteVio
             // :ex_id1 inside IN(), so each ID is bound as a parameter.
             string[] ids = U_TEST_TEMPLATE_EX_ID.Split(',');
             var paramNames = new List<string>();
-            OracleCommand dbCommand = new OracleCommand();
+            using OracleCommand dbCommand = new OracleCommand();
             dbCommand.Connection = oraCon;
             for (int i = 0; i < ids.Length; i++)
             {
@@ -706,7 +704,7 @@ namespace PelteVio
             string sql = "SELECT w.name,T.U_Test_Template_Ex_Id FROM U_Test_Template_Ex_User t INNER JOIN lims_sys.U_Test_Template_Ex tt on T.U_Test_Template_Ex_Id = Tt.U_Test_Template_Ex_Id INNER JOIN lims_sys.WORKFLOW W on W.Workflow_Id = T.U_Aliq_Workflow WHERE t.U_TEST_TEMPLATE_EX_ID IN( " + string.Join(",", paramNames.ToArray()) + ")";
             dbCommand.CommandText = sql;
 
-            OracleDataReader reader = dbCommand.ExecuteReader();
+            using OracleDataReader reader = dbCommand.ExecuteReader();
             string name = "";
 
             if (reader.HasRows)
@@ -727,10 +725,10 @@ namespace PelteVio
             // Any SDG whose status is not 'X' counts as existing, so a sample number is not
             // imported again while such an SDG exists.
             string sql = "Select External_Reference From sdg where status<>'X' and  External_Reference = :SampleNo";
-            OracleCommand dbCommand = new OracleCommand(sql, oraCon);
+            using OracleCommand dbCommand = new OracleCommand(sql, oraCon);
             dbCommand.Parameters.Add(new OracleParameter("SampleNo", SampleNo));
 
-            OracleDataReader reader = dbCommand.ExecuteReader();
+            using OracleDataReader reader = dbCommand.ExecuteReader();
             bool existsNo = false;
             if (reader.HasRows)
             {

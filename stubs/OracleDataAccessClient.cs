@@ -1,12 +1,13 @@
 // Stand-in for Oracle's Oracle.DataAccess.Client, which can't be had here: each command goes to
 // PostgreSQL through Npgsql, with the SQL and its :name parameters as the caller wrote them.
+using System;
 using System.Collections.Generic;
 using System.Data;
 using Npgsql;
 
 namespace Oracle.DataAccess.Client
 {
-    public class OracleConnection
+    public class OracleConnection : IDisposable
     {
         internal readonly NpgsqlConnection Connection;
 
@@ -29,6 +30,11 @@ namespace Oracle.DataAccess.Client
         {
             Connection.Close();
         }
+
+        public void Dispose()
+        {
+            Connection.Dispose();
+        }
     }
 
     public class OracleParameter
@@ -43,7 +49,7 @@ namespace Oracle.DataAccess.Client
         public object Value { get; }
     }
 
-    public class OracleCommand
+    public class OracleCommand : IDisposable
     {
         public OracleCommand()
         {
@@ -59,8 +65,8 @@ namespace Oracle.DataAccess.Client
         public OracleConnection Connection { get; set; }
         public List<OracleParameter> Parameters { get; } = new List<OracleParameter>();
 
-        // The rows are read out whole, so callers may leave the reader open and run the next
-        // command on the same connection.
+        // The rows are read out whole, so the Npgsql command and reader are already closed when
+        // this returns, and the connection is free for the next command.
         public OracleDataReader ExecuteReader()
         {
             using (var command = new NpgsqlCommand(CommandText, Connection.Connection))
@@ -77,9 +83,14 @@ namespace Oracle.DataAccess.Client
                 return new OracleDataReader(table);
             }
         }
+
+        // Nothing stays open: ExecuteReader disposes its Npgsql command.
+        public void Dispose()
+        {
+        }
     }
 
-    public class OracleDataReader
+    public class OracleDataReader : IDisposable
     {
         private readonly DataTable table;
         private int row = -1;
@@ -102,6 +113,11 @@ namespace Oracle.DataAccess.Client
         public bool Read()
         {
             return ++row < table.Rows.Count;
+        }
+
+        public void Dispose()
+        {
+            table.Dispose();
         }
     }
 }

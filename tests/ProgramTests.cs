@@ -85,13 +85,13 @@ namespace PelteVio.Tests
         }
 
         [Fact]
-        public void RowsWithALiveSdgOrNoSampleNumberAreLeftOut()
+        public void RowsWithALiveSdgAnUnmappedMifalOrNoSampleNumberAreLeftOut()
         {
             Sql("INSERT INTO sdg VALUES ('E-2', 'X'), ('E-3', 'V'), ('5003', 'V')");
             WriteInput("InputFolderEnvironment", "client_env_1.txt", EnvHeader,
-                EnvRow("1010", "E-2", "200", "ב"), EnvRow("1010", "E-3", "200", "ג"), EnvRow("1010", "", "200", "ד"));
+                EnvRow("9999", "E-1", "200", "א"), EnvRow("1010", "E-2", "200", "ב"), EnvRow("1010", "E-3", "200", "ג"), EnvRow("1010", "", "200", "ד"));
             WriteInput("InputFolderMaterial", "client_sample_1.txt", SampleHeader,
-                SampleRow("5002", "03/14/24", "0930"), SampleRow("5003", "03/14/24", "0930"), SampleRow("", "03/14/24", "0930"));
+                SampleRow("5001", "03/14/24", "0930", "9999"), SampleRow("5002", "03/14/24", "0930"), SampleRow("5003", "03/14/24", "0930"), SampleRow("", "03/14/24", "0930"));
 
             Run();
 
@@ -100,22 +100,20 @@ namespace PelteVio.Tests
             Assert.Contains("\"200\",\"Micro Aliquot\",\"E-2\",\"E-2\",\"55\"", env);
             string[] material = ReadZrx("OutputFolderMaterial", "client_sample_1.zrx");
             Assert.Equal(new[] { "\"5002\"", "\"5002\"", "\"200\"" }, ExternalRefs(material));
-            Assert.Contains("Env File - alrady exists SampleNo: E-3 line: 3", ReadLog());
+            Assert.Contains("Env File - alrady exists SampleNo: E-3 line: 4", ReadLog());
+            Assert.Contains("Env File Error SampleNo: 5001. No U_SDG_CLIENT to Mifal : 9999 line: 2", ReadLog());
             Assert.Contains("Sample no is empty!!", ReadLog());
         }
 
         [Fact]
-        public void UnmappedMifalOrBadProductionDateWritesNoZrx()
+        public void BadProductionDateWritesNoZrx()
         {
-            string env = WriteInput("InputFolderEnvironment", "client_env_1.txt", EnvHeader, EnvRow("9999", "E-1", "200", "א"));
             string sample = WriteInput("InputFolderMaterial", "client_sample_1.txt", SampleHeader, SampleRow("5001", "2024-03-14", "0930"));
 
             Run();
 
-            Assert.Empty(Directory.GetFiles(Setting("OutputFolderEnvironment")));
             Assert.Empty(Directory.GetFiles(Setting("OutputFolderMaterial")));
-            Assert.False(File.Exists(env) || File.Exists(sample));
-            Assert.Contains("No U_SDG_CLIENT to Mifal : 9999", ReadLog());
+            Assert.False(File.Exists(sample));
             Assert.Contains("Material FileRead Error", ReadLog());
         }
 
@@ -211,9 +209,9 @@ namespace PelteVio.Tests
             return string.Join("\t", mifal, sampleNo, "C1", "מיקרו", "", "", "", plant, "משטח", "", "", "קו 1", "משטח", teurNikudatDgima, "", "01/02/24");
         }
 
-        static string SampleRow(string sampleNo, string date, string time)
+        static string SampleRow(string sampleNo, string date, string time, string mifal = "1010")
         {
-            return string.Join("\t", "1010", sampleNo, "C1", "חלב", "03/20/24", date, time, "200", "חלב 3%", "", "123", "", "", "", "", "", "שגרה", "K1", "77");
+            return string.Join("\t", mifal, sampleNo, "C1", "חלב", "03/20/24", date, time, "200", "חלב 3%", "", "123", "", "", "", "", "", "שגרה", "K1", "77");
         }
 
         static string WriteInput(string folderKey, string name, params string[] rows)
