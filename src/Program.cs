@@ -27,7 +27,6 @@ namespace PelteVio
             var password = ConfigurationManager.AppSettings["passwordFtp"];
             var remoteDirectory = ConfigurationManager.AppSettings["remoteFilePathFtp"];
             var localDirectory = ConfigurationManager.AppSettings["InputFolderMaterial"];
-            var AlredyInNautilusDirectory = ConfigurationManager.AppSettings["AlreadyInNautilusFilePathFtp"];
 
             // Input files and .zrx output are read and written as Windows-1255, so this must be
             // set before any file is parsed or written.
@@ -648,7 +647,6 @@ namespace PelteVio
             dbCommand.Parameters.Add(new OracleParameter("client_id", client_id));
 
             using OracleDataReader reader = dbCommand.ExecuteReader();
-            string CLIENTS_CODE = "";
 
             if (reader.HasRows)
             {
