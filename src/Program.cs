@@ -220,9 +220,7 @@ namespace PelteVio
                             // The parsed date is turned back to text using the current culture, so
                             // the Production_date written out depends on the machine's regional
                             // settings.
-                            string dateToStr = Convert.ToString(date);
-
-                            materialCls.Production_date = dateToStr;
+                            materialCls.Production_date = Convert.ToString(date);
                         }
 
                         materialCls.Sample_type = "MICR_SMPL";
@@ -310,8 +308,7 @@ namespace PelteVio
                     bool isLineToErr = false;
                     countRow++;
                     //check line valid
-                    bool success = true;
-                    success = int.TryParse(line.Plant, out number);
+                    bool success = int.TryParse(line.Plant, out number);
                     if (!success)
                     {
                         isLineToErr = true;
@@ -322,15 +319,13 @@ namespace PelteVio
                     }
 
                     var clientDetails = new ClientDetails();
-                    bool TestIfExistSampleNo = false;
                     // Header row 1 skips the database checks. At level 0 it is still written as an
                     // SDG line with an empty client, because a blank or non-numeric plant only
                     // blocks the aliquot pass.
                     if (countRow > 1)
                     {
                         //TestIfExistSampleNo
-                        TestIfExistSampleNo = IfExistSampleNo(line.SampleNo, oraCon);
-                        if (TestIfExistSampleNo)
+                        if (IfExistSampleNo(line.SampleNo, oraCon))
                         {
                             isLineToErr = true;
                             Log("Env File - alrady exists SampleNo: " + line.SampleNo + " line: " + countRow);
@@ -389,7 +384,6 @@ namespace PelteVio
                             sb.AppendLine("Begin Aliquot");
                             sb.AppendLine("\"external_ref\",\"Workflow_Name\",\"Sample_ref\",\"Description\",\"U_TEST_TEMPLATE_EXTENDED\"");
                         }
-                        U_TEST_TEMPLATE_EX_ID = "";
                         DB_Workflow_Name = "";
                         U_TEST_TEMPLATE_EX_ID = GetDB_phrase_description(line.Plant, oraCon);
                         if (U_TEST_TEMPLATE_EX_ID != "")
@@ -486,10 +480,9 @@ namespace PelteVio
                     bool isLineToErr = false;
                     countRow++;
                     //check line valid
-                    bool success = true;
                     // Here the header row is excluded by the countRow check on SampleNo itself.
                     // Non-numeric plant values are not checked in this method.
-                    success = int.TryParse(line.SampleNo, out number);
+                    bool success = int.TryParse(line.SampleNo, out number);
                     if (!success)
                     {
                         if (countRow > 1)
@@ -561,7 +554,6 @@ namespace PelteVio
                                 sb.AppendLine("Begin Aliquot");
                                 sb.AppendLine("\"external_ref\",\"Workflow_Name\",\"Sample_ref\",\"Description\",\"U_TEST_TEMPLATE_EXTENDED\"");
                             }
-                            U_TEST_TEMPLATE_EX_ID = "";
                             DB_Workflow_Name = "";
                             U_TEST_TEMPLATE_EX_ID = GetDB_phrase_description(line.Plant, oraCon);
                             if (U_TEST_TEMPLATE_EX_ID != "")
