@@ -164,7 +164,7 @@ namespace PelteVio
                     WriteToFileEnv(Environment, FileName);
                     // This moves every file in the remote folder, not only the one just read, so
                     // later files from the same run are moved too.
-                    MoveFtpToAlredyDone();
+                    MoveFtpToAlreadyDone();
                 }
 
                 //email Body
@@ -249,7 +249,7 @@ namespace PelteVio
                 {
                     //write ZRX
                     WriteToFileMat(Material, FileName);
-                    MoveFtpToAlredyDone();
+                    MoveFtpToAlreadyDone();
                 }
 
                 //email Body
@@ -338,7 +338,7 @@ namespace PelteVio
                             // Only this row is left out; the file's other rows are still written.
                             continue;
                         }
-                        clientDetails = GetClientsDteails(Name, oraCon);
+                        clientDetails = GetClientsDetails(Name, oraCon);
                     }
 
                     // Consecutive rows with the same sample number give one SDG and one Sample
@@ -507,7 +507,7 @@ namespace PelteVio
                             Log("Env File Error SampleNo: " + line.SampleNo + ". No U_SDG_CLIENT to Mifal : " + line.Mifal + " line: " + countRow);
                             continue;
                         }
-                        clientDetails = GetClientsDteails(Name, oraCon);
+                        clientDetails = GetClientsDetails(Name, oraCon);
                     }
 
                     // The header row is skipped in all three passes, so unlike the environment
@@ -630,7 +630,7 @@ namespace PelteVio
             }
         }
 
-        private static ClientDetails GetClientsDteails(string client_id, OracleConnection oraCon)
+        private static ClientDetails GetClientsDetails(string client_id, OracleConnection oraCon)
         {
             var clientDetails = new ClientDetails();
 
@@ -731,13 +731,13 @@ namespace PelteVio
 
         }
 
-        private static void MoveFtpToAlredyDone()
+        private static void MoveFtpToAlreadyDone()
         {
             var host = ConfigurationManager.AppSettings["hostFtp"];
             var username = ConfigurationManager.AppSettings["userNameFtp"];
             var password = ConfigurationManager.AppSettings["passwordFtp"];
             var remoteDirectory = ConfigurationManager.AppSettings["remoteFilePathFtp"];
-            var AlredyInNautilusDirectory = ConfigurationManager.AppSettings["AlreadyInNautilusFilePathFtp"];
+            var AlreadyInNautilusDirectory = ConfigurationManager.AppSettings["AlreadyInNautilusFilePathFtp"];
             try
             {
                 using (SftpClient sftp = new SftpClient(host, username, password))
@@ -761,10 +761,10 @@ namespace PelteVio
                             // Any older copy at the target is removed first, and the error is
                             // ignored when none exists, so the move never collides with an
                             // existing name.
-                            sftp.Delete(AlredyInNautilusDirectory + remoteFileName);
+                            sftp.Delete(AlreadyInNautilusDirectory + remoteFileName);
                         }
                         catch { }
-                        sftpIN.MoveTo(AlredyInNautilusDirectory + remoteFileName);
+                        sftpIN.MoveTo(AlreadyInNautilusDirectory + remoteFileName);
                     }
                 }
 
