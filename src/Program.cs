@@ -319,9 +319,8 @@ namespace PelteVio
                     }
 
                     var clientDetails = new ClientDetails();
-                    // Header row 1 skips the database checks. At level 0 it is still written as an
-                    // SDG line with an empty client, because a blank or non-numeric plant only
-                    // blocks the aliquot pass.
+                    // Header row 1 skips the database checks. Its non-numeric plant has already
+                    // marked it as an error, so it is written in none of the three passes.
                     if (countRow > 1)
                     {
                         //TestIfExistSampleNo
